@@ -316,6 +316,12 @@ namespace goat
             if (!checkLicense())
                 return;
 
+            runOptimization();
+        }
+
+        // everything after the licence check
+        internal void runOptimization()
+        {
             if (!testLoadNLoptDLL())
                 return;
 
