@@ -61,10 +61,20 @@ namespace goat
                     return;
                 }
             }
+            ok = true;
             this.DialogResult = DialogResult.OK;
         }
 
-        public bool ok { get { return this.DialogResult == DialogResult.OK; } }
+        // true only after OK since the window was last shown; the window is shown again on each double-click
+        public bool ok = false;
+
+        protected override void OnVisibleChanged(EventArgs e)
+        {
+            if (this.Visible)
+                ok = false;
+            base.OnVisibleChanged(e);
+        }
+
         public goat.nlopt_algorithm getAlgorithm() { return m_algorithms[m_algorithm.SelectedIndex]; }
         public bool minimize() { return m_minimize.Checked; }
         public bool maximize() { return m_maximize.Checked; }

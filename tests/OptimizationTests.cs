@@ -38,12 +38,13 @@ namespace goat.Tests
         }
 
         [Fact]
-        public void maximizingMovesGenePoolsToTheMaximum()
+        public void maximizingMovesGenePoolsAndTheChoiceStays()
         {
             GalapagosGeneListObject genes = new GalapagosGeneListObject(2) { Minimum = -5, Maximum = 5 };
             Document.AddObject(genes, false);
             Objective.Expression = () => new object[] { -f((double)genes.get_Value(0), (double)genes.get_Value(1)) };
-            List<string> said = run(place(Objective.InstanceGuid, genes.InstanceGuid), form =>
+            GalapagosObject component = place(Objective.InstanceGuid, genes.InstanceGuid);
+            List<string> said = run(component, form =>
             {
                 if (form is OptimizationSettingsWindow)
                     ((RadioButton)form.Controls.Find("maximize", false)[0]).Checked = true;
@@ -52,6 +53,21 @@ namespace goat.Tests
             Assert.StartsWith(succeeded, said[said.Count - 1]);
             Assert.Equal(1, (double)genes.get_Value(0), 2);
             Assert.Equal(-2, (double)genes.get_Value(1), 2);
+
+            // the next double-click shows the same choices; closing the window runs nothing
+            bool maximize = false;
+            said = run(component, form =>
+            {
+                if (form is OptimizationSettingsWindow)
+                {
+                    maximize = ((RadioButton)form.Controls.Find("maximize", false)[0]).Checked;
+                    form.Close();
+                }
+                else
+                    defaults(form);
+            });
+            Assert.True(maximize);
+            Assert.Single(said);
         }
 
         [Fact]
