@@ -20,9 +20,6 @@ namespace goat
         {
             m_algorithms = algorithms;
             this.Text = "goat - Optimization settings";
-            this.FormBorderStyle = FormBorderStyle.FixedDialog;
-            this.MaximizeBox = false;
-            this.MinimizeBox = false;
             this.ClientSize = new Size(430, 250);
 
             this.Controls.Add(new Label { Text = "Algorithm", Bounds = new Rectangle(12, 15, 100, 20) });
@@ -38,7 +35,7 @@ namespace goat
             addStoppingCriterion(2, "Objective reaches the value", "0", false);
             addStoppingCriterion(3, "Running time exceeds (seconds)", "60", true);
 
-            Button okButton = enter_objective.addButtons(this);
+            Button okButton = enter_objective.makeDialog(this);
             okButton.DialogResult = DialogResult.None; // OK only once the values are numbers
             okButton.Click += okButton_Click;
         }

@@ -14,9 +14,6 @@ namespace goat
         public enter_license(string message)
         {
             this.Text = "goat - Activation";
-            this.FormBorderStyle = FormBorderStyle.FixedDialog;
-            this.MaximizeBox = false;
-            this.MinimizeBox = false;
             this.ClientSize = new Size(400, 150);
 
             this.Controls.Add(new Label { Name = "message", Text = message, Bounds = new Rectangle(12, 9, 376, 45) });
@@ -26,7 +23,7 @@ namespace goat
             m_license = new TextBox { Name = "license", Text = Instances.Settings.GetValue(goat.PARAM_licenseKey_SettingsKey, ""), Bounds = new Rectangle(118, 85, 270, 20) };
             this.Controls.Add(m_email);
             this.Controls.Add(m_license);
-            enter_objective.addButtons(this).Click += okButton_Click;
+            enter_objective.makeDialog(this).Click += okButton_Click;
         }
 
         private void okButton_Click(object sender, EventArgs e)

@@ -11,20 +11,20 @@ namespace goat
         public enter_objective()
         {
             this.Text = "goat - Objective";
-            this.FormBorderStyle = FormBorderStyle.FixedDialog;
-            this.MaximizeBox = false;
-            this.MinimizeBox = false;
             this.ClientSize = new Size(330, 100);
 
             this.Controls.Add(new Label { Text = "Please enter the objective's value for the current variables. Close this window to stop the optimization.", Bounds = new Rectangle(12, 9, 306, 30) });
             m_value = new TextBox { Name = "value", Bounds = new Rectangle(12, 42, 306, 20) };
             this.Controls.Add(m_value);
-            addButtons(this);
+            makeDialog(this);
         }
 
-        // OK and Cancel at the bottom right of a dialog; returns OK
-        internal static Button addButtons(Form dialog)
+        // a fixed dialog with OK and Cancel at its bottom right; returns OK
+        internal static Button makeDialog(Form dialog)
         {
+            dialog.FormBorderStyle = FormBorderStyle.FixedDialog;
+            dialog.MaximizeBox = false;
+            dialog.MinimizeBox = false;
             int y = dialog.ClientSize.Height - 33;
             Button okButton = new Button { Name = "ok", Text = "OK", DialogResult = DialogResult.OK, Bounds = new Rectangle(dialog.ClientSize.Width - 168, y, 75, 25) };
             Button cancelButton = new Button { Name = "cancel", Text = "Cancel", DialogResult = DialogResult.Cancel, Bounds = new Rectangle(dialog.ClientSize.Width - 87, y, 75, 25) };
