@@ -464,7 +464,13 @@ namespace goat
 
             // finish: set x to x_found
             if (!setCurrentPointAndRecompute(initialGuess))
+            {
+                System.Runtime.InteropServices.Marshal.FreeHGlobal(initialGuessUMem);
+                my_nlopt_func_handle.Free();
+                ptr_this.Free();
+                nlopt_destroy(m_currentNLopt);
                 return;
+            }
 
             // say goodbye!
             string msg = "The optimization stopped for an unknown reason.";
@@ -815,7 +821,11 @@ namespace goat
                     MessageBox.Show("Please make sure that you provide a single valued objective value for any possible variable configuration: VolatileData object is null.", "goat - Error");
                     return false;
                 }
-                Grasshopper.Kernel.GH_Convert.ToDouble(m_outputParam.VolatileData.get_Branch(0)[0], out val, Grasshopper.Kernel.GH_Conversion.Both);
+                if (!Grasshopper.Kernel.GH_Convert.ToDouble(m_outputParam.VolatileData.get_Branch(0)[0], out val, Grasshopper.Kernel.GH_Conversion.Both))
+                {
+                    MessageBox.Show("Please make sure that you provide a single valued objective value for any possible variable configuration: the objective value is not a number.", "goat - Error");
+                    return false;
+                }
                 
             } else {
                 //get value from the user

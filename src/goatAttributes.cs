@@ -58,6 +58,8 @@ namespace goat
             // Shrinks the capsule 10 units on each side so it sits inside the node bounds.
             b.Inflate(-10, -10);
 
+            if (m_my_capsule != null)
+                m_my_capsule.Dispose();
             m_my_capsule = GH_Capsule.CreateCapsule(b, GH_Palette.Blue, 3, 6);
             m_my_capsule.Font = GH_FontServer.Large;
             m_my_capsule.TextOrientation = Grasshopper.GUI.Canvas.GH_Orientation.horizontal_center;
@@ -67,9 +69,8 @@ namespace goat
         {
             base.Render(iCanvas, graphics, iChannel);
 
-            // Drawn on the Wires channel, which Grasshopper paints before objects, so the base
-            // body is drawn over it.
-            if (iChannel == GH_CanvasChannel.Wires)
+            // Drawn on the Objects channel after the base body, so it stays on top of it.
+            if (iChannel == GH_CanvasChannel.Objects)
             {
                 // The capsule exists only after PrepareForRender has run since the last layout
                 // expiry.
@@ -85,6 +86,7 @@ namespace goat
 
                     graphics.DrawString("Variables", GH_FontServer.Standard, Brushes.Black, base.GeneBox, sf);
                     graphics.DrawString("Objective", GH_FontServer.Standard, Brushes.Black, base.FitnessBox, sf);
+                    sf.Dispose();
 
 
                     //draw icon on top of capsule
@@ -113,6 +115,8 @@ namespace goat
         {
             // Dropping the capsule makes Render skip drawing it until PrepareForRender builds a
             // new one from the updated bounds.
+            if (m_my_capsule != null)
+                m_my_capsule.Dispose();
             m_my_capsule = null;
             base.ExpireLayout();
         }

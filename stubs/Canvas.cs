@@ -42,7 +42,7 @@ namespace Grasshopper.GUI.Canvas
         }
     }
 
-    public class GH_Capsule
+    public class GH_Capsule : IDisposable
     {
         private RectangleF m_box;
         private GH_Palette m_palette;
@@ -60,6 +60,11 @@ namespace Grasshopper.GUI.Canvas
             using (Brush brush = new SolidBrush(m_palette == GH_Palette.Blue ? Color.RoyalBlue : Color.Gray))
                 graphics.FillRectangle(brush, m_box);
             graphics.DrawRectangle(Pens.Black, Rectangle.Round(m_box));
+        }
+
+        // the stand-in holds no graphics resources of its own
+        public void Dispose()
+        {
         }
     }
 }

@@ -63,8 +63,11 @@ namespace GalapagosComponents
 
         protected internal virtual void Render(GH_Canvas canvas, Graphics graphics, GH_CanvasChannel channel)
         {
-            if (channel == GH_CanvasChannel.Objects)
-                graphics.DrawRectangle(Pens.Black, Rectangle.Round(Bounds));
+            if (channel != GH_CanvasChannel.Objects)
+                return;
+            // the body, filled, as the host paints it over what earlier channels drew
+            graphics.FillRectangle(Brushes.LightGray, Bounds);
+            graphics.DrawRectangle(Pens.Black, Rectangle.Round(Bounds));
         }
     }
 

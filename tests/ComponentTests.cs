@@ -54,7 +54,7 @@ namespace goat.Tests
             Assert.Equal(Color.White.ToArgb(), drawn.GetPixel(centre.X, centre.Y).ToArgb());
 
             attributes.ExpireLayout();
-            Assert.Equal(Color.Empty.ToArgb(), draw(canvas, attributes).GetPixel(capsule.X, capsule.Y).ToArgb());
+            Assert.Equal(Color.LightGray.ToArgb(), draw(canvas, attributes).GetPixel(capsule.X, capsule.Y).ToArgb());
         }
 
         private static Bitmap draw(GH_Canvas canvas, GalapagosComponents.GalapagosObjectAttributes attributes)
