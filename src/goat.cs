@@ -56,7 +56,7 @@ namespace goat
         static extern nlopt_result nlopt_set_stopval(IntPtr opt, double stopval);
 
         [DllImport("goat_nlopt.dll")]
-        static extern nlopt_result nlopt_set_maxtime(IntPtr opt, double stopval);
+        static extern nlopt_result nlopt_set_maxtime(IntPtr opt, double maxtime);
 
         [DllImport("goat_nlopt.dll")]
         static extern nlopt_result nlopt_force_stop(IntPtr opt);
