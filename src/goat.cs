@@ -182,8 +182,8 @@ namespace goat
 
 
             string oldPATH = Environment.GetEnvironmentVariable("PATH");
-            if(oldPATH.Contains(@assemblyPath) == false)
-                Environment.SetEnvironmentVariable("PATH", oldPATH + ";" + @assemblyPath);
+            if(oldPATH.Contains(assemblyPath) == false)
+                Environment.SetEnvironmentVariable("PATH", oldPATH + ";" + assemblyPath);
         }
 
         public override void CreateAttributes()
@@ -636,7 +636,7 @@ namespace goat
                         }
 
                         // add slider
-                        m_inputSlider.Add((GH_NumberSlider)inputParam);
+                        m_inputSlider.Add(inputSlider);
                     }
                     else if (inputParam is GalapagosGeneListObject)
                     {
