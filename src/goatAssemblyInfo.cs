@@ -22,12 +22,12 @@ namespace goat
 
         public override string Name
         {
-            get { return "goat"; }
+            get { return goat.PARAM_component_name; }
         }
 
         public override string Version
         {
-            get { return "3.0"; }
+            get { return goat.PARAM_component_version; }
         }
         public override Guid Id
         {
